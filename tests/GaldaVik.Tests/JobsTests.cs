@@ -60,6 +60,16 @@ public class JobsTests : IDisposable
     }
 
     [Fact]
+    public void ADeviceThatForgotThisHostIsPairedAgain()
+    {
+        Assert.Equal("87", Main.GetBatteryCapacity(Supervised, thumbprint));
+        mux.Devices[0].PairedHosts.Clear();
+
+        Assert.Equal("87", Main.GetBatteryCapacity(Supervised, thumbprint));
+        Assert.Single(mux.Devices[0].PairedHosts);
+    }
+
+    [Fact]
     public void GetAllBatteryLevelListsEveryDevice()
     {
         var levels = Main.GetAllBatteryLevel(thumbprint);
