@@ -1,7 +1,4 @@
 using PririVik.Helpers;
-using PririVik.WcfHelper;
-using Miberen.Utility.Common;
-using Miberen.Utility.Ws.Service;
 using Certify.Auth.Utils;
 using Certify.Auth.Utils.DataModels;
 using Microsoft.Win32;
@@ -22,7 +19,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Xml.Linq;
-using UsbDeviceAPI;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace PririVik

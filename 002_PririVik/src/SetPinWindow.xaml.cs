@@ -8,7 +8,6 @@ using NLog;
 using System.Windows.Media.Imaging;
 using Certify.Auth.Utils;
 using System.Windows.Threading;
-using static PririVik.CounterState;
 using static Certify.Auth.Utils.DamServerApi;
 
 namespace PririVik

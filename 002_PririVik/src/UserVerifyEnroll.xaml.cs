@@ -1,6 +1,5 @@
 using Certify.Auth.Utils;
 using Certify.Auth.Utils.DataModels;
-using CertifyMFAClient.Controls;
 using FontAwesome.WPF;
 using NLog;
 using System;
