@@ -46,6 +46,9 @@ namespace Certify.Auth.Utils
         public Dictionary<string, int> BatteryLevels { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> Vault { get; } = new();
 
+        /// <summary>The user of that name or principal name, or null.</summary>
+        public User UserNamed(string name) => Users.Find(u => string.Equals(u.Username, name, StringComparison.OrdinalIgnoreCase) || string.Equals(u.UserPrincipalName, name, StringComparison.OrdinalIgnoreCase));
+
         private static readonly JsonSerializerOptions options = new() { Converters = { new JsonStringEnumConverter() } };
 
         private static DamServer Load()

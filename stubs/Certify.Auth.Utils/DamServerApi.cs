@@ -79,7 +79,7 @@ namespace Certify.Auth.Utils
                 DamServer.User user;
                 if (username != null)
                 {
-                    user = Server.Users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase) || string.Equals(u.UserPrincipalName, username, StringComparison.OrdinalIgnoreCase));
+                    user = Server.UserNamed(username);
                     if (user == null)
                         return Task.FromResult(new UserInfoResponse { Code = 0, Subcode = 108 });
                 }

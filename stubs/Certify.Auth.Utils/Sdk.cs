@@ -109,7 +109,7 @@ namespace Certify.Auth.Utils
         {
             lock (DamServer.Instance)
             {
-                var user = DamServer.Instance.Users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase) || string.Equals(u.UserPrincipalName, username, StringComparison.OrdinalIgnoreCase));
+                var user = DamServer.Instance.UserNamed(username);
                 var accepted = user != null && user.Password == password;
                 failureCode = accepted ? LogonStatus.Success : LogonStatus.LogonFailure;
                 return accepted;
