@@ -33,6 +33,8 @@ namespace Certify.Auth.Utils
         /// <summary>The stand-in server's folder, where uploaded logs land.</summary>
         public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MibeRen", "DamServer");
 
+        private static readonly JsonSerializerOptions options = new() { Converters = { new JsonStringEnumConverter() } };
+
         public static DamServer Instance { get; } = Load();
 
         public AdvConfiguration Settings { get; set; }
@@ -48,8 +50,6 @@ namespace Certify.Auth.Utils
 
         /// <summary>The user of that name or principal name, or null.</summary>
         public User UserNamed(string name) => Users.Find(u => string.Equals(u.Username, name, StringComparison.OrdinalIgnoreCase) || string.Equals(u.UserPrincipalName, name, StringComparison.OrdinalIgnoreCase));
-
-        private static readonly JsonSerializerOptions options = new() { Converters = { new JsonStringEnumConverter() } };
 
         private static DamServer Load()
         {

@@ -1,5 +1,5 @@
-// Stand-in for the FontAwesome.WPF icon package (not served): an image that draws the icon it
-// names, for the icons the kiosk uses.
+// Stand-in for the FontAwesome.WPF icon package: an image that draws the icon it names, for the
+// icons the kiosk uses.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using static PririVik.DamHelper;
@@ -37,6 +38,7 @@ namespace PririVik
             log.Trace($"MainWindow enter");
             this.DataContext = BindingContext;
             InitializeComponent();
+            xDeviceCount.SetBinding(TextBlock.TextProperty, new Binding(nameof(CounterState.ConnectedDeviceCount)) { Source = CounterState.Instance });
             log.Trace($"MainWindow exit");
         }
 
