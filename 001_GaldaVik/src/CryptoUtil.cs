@@ -28,7 +28,7 @@ internal static class CryptoUtil
         var pfxCertificate = CreatePFXFromCertificateAndPrivateKey(pairRecord.HostCertificate, pairRecord.HostPrivateKey);
         X509Certificate2Collection certificatesCollection = new X509Certificate2Collection(pfxCertificate);
         
-        var sslStream = new SslStream(stream, true, (sender, certificate, chain, sslPolicyErrors) => true);
+        var sslStream = new SslStream(stream, false, (sender, certificate, chain, sslPolicyErrors) => true);
 
         var clientAuthenticationOptions = new SslClientAuthenticationOptions
         {
@@ -37,7 +37,16 @@ internal static class CryptoUtil
             EnabledSslProtocols = SslProtocols.Tls12,
         };
 
-        sslStream.AuthenticateAsClient(clientAuthenticationOptions);
+        try
+        {
+            sslStream.AuthenticateAsClient(clientAuthenticationOptions);
+        }
+        catch
+        {
+            sslStream.Dispose();
+            pfxCertificate.Dispose();
+            throw;
+        }
         
         
         return sslStream;
@@ -59,7 +68,7 @@ internal static class CryptoUtil
 
     public static X509Certificate2 GetCertificateFromCertStore(string thumbprint)
     {
-        var certStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        using var certStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         certStore.Open(OpenFlags.ReadOnly);
         var certificates = certStore.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).FirstOrDefault();
         return certificates;

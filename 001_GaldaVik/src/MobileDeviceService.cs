@@ -85,7 +85,8 @@ public static class MobileDeviceService
             bool isPaired = false;
             // The callback runs on this thread while CFRunLoopRunInMode is pumping. That is why
             // the captured locals isPaired and subscription can be read after the loop returns.
-            Native.AMDeviceNotificationSubscribe((info, cookie) =>
+            // The delegate is kept in a local so it stays reachable until the unsubscribe below.
+            DeviceNotificationCallbackInfo callback = (info, cookie) =>
             {
                 IntPtr devicePtr = info.DevicePtr;
                 string connectedSerialNumber = GetStringFromCFString(Native.AMDeviceCopyDeviceIdentifier(devicePtr));
@@ -116,16 +117,21 @@ public static class MobileDeviceService
                             }
                         }
                     }
+                    if (conectResult == 0)
+                        Native.AMDeviceDisconnect(devicePtr);
                     Logger.Trace("IsPaired: connected: {}, paired: {}, validated: {}", conectResult, paired, validatePairingResult);
                 }
-            }, 0, 0, 0, out subscription);
+            };
+            Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
 
-            // The mode string is created per call and never released here.
+            // The mode string is created per call and released on return.
             string mode = "kCFRunLoopDefaultMode";
-            var cfMode = Native.CFStringCreateWithCString(IntPtr.Zero, mode, Native.kCFStringEncodingUTF8);
+            using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, mode, Native.kCFStringEncodingUTF8));
             // A 1.0 second window. A device that is not announced in that time counts as not
             // paired.
-            Native.CFRunLoopRunInMode(cfMode, 1.0, false);
+            Native.CFRunLoopRunInMode(cfMode.Handle, 1.0, false);
+            Native.AMDeviceNotificationUnsubscribe(subscription);
+            GC.KeepAlive(callback);
             return isPaired;
         }
         catch (Exception ex)
@@ -151,7 +157,7 @@ public static class MobileDeviceService
 
             IntPtr subscription = IntPtr.Zero;
             var runLoop = Native.CFRunLoopGetCurrent();
-            int conectResult = Native.AMDeviceNotificationSubscribe((info, cookie) =>
+            DeviceNotificationCallbackInfo callback = (info, cookie) =>
             {
                 string connectedSerialNumber = GetStringFromCFString(Native.AMDeviceCopyDeviceIdentifier(info.DevicePtr));
                 // Connect notifications for other serials are logged but leave the loop running.
@@ -167,12 +173,16 @@ public static class MobileDeviceService
                 {
                     Logger.Trace("WaitForDevice dis-connected, serialNumber:{}", connectedSerialNumber);
                 }
-            }, 0, 0, 0, out subscription);
+            };
+            int conectResult = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
             Logger.Trace("Subscribe result: {result}, {subscription}", conectResult, subscription);
 
             // The run-loop result is assigned but not inspected, so the three outcomes (stopped,
             // timed out, finished) all return true.
-            conectResult = Native.CFRunLoopRunInMode(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8), 120.0, false);
+            using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
+            conectResult = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
+            Native.AMDeviceNotificationUnsubscribe(subscription);
+            GC.KeepAlive(callback);
             return true;
         }
         catch (Exception ex)
@@ -195,7 +205,7 @@ public static class MobileDeviceService
 
             IntPtr subscription = IntPtr.Zero;
             var runLoop = Native.CFRunLoopGetCurrent();
-            int conectResult = Native.AMDeviceNotificationSubscribe((info, cookie) =>
+            DeviceNotificationCallbackInfo callback = (info, cookie) =>
             {
                 string connectedSerialNumber = GetStringFromCFString(Native.AMDeviceCopyDeviceIdentifier(info.DevicePtr));
                 if (info.message == MobileDevice.NotificationStatus.Connected)
@@ -206,9 +216,13 @@ public static class MobileDeviceService
                         Native.CFRunLoopStop(runLoop);
                     }
                 }
-            }, 0, 0, 0, out subscription);
+            };
+            int conectResult = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
             Logger.Trace("Subscribe result: {result}, {subscription}", conectResult, subscription);
-            conectResult = Native.CFRunLoopRunInMode(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8), 120.0, false);
+            using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
+            conectResult = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
+            Native.AMDeviceNotificationUnsubscribe(subscription);
+            GC.KeepAlive(callback);
             return true;
         }
         catch (Exception ex)
@@ -230,7 +244,7 @@ public static class MobileDeviceService
 
             IntPtr subscription = IntPtr.Zero;
             var runLoop = Native.CFRunLoopGetCurrent();
-            int conectResult = Native.AMDeviceNotificationSubscribe((info, cookie) =>
+            DeviceNotificationCallbackInfo callback = (info, cookie) =>
             {
                 // After a disconnect, copying the identifier may give Zero, and then the
                 // comparison sees null.
@@ -243,9 +257,13 @@ public static class MobileDeviceService
                         Native.CFRunLoopStop(runLoop);
                     }
                 }
-            }, 0, 0, 0, out subscription);
+            };
+            int conectResult = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
             Logger.Trace("WaitForDisconnect Subscribe result: {result}, {subscription}", conectResult, subscription);
-            conectResult = Native.CFRunLoopRunInMode(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8), 120.0, false);
+            using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
+            conectResult = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
+            Native.AMDeviceNotificationUnsubscribe(subscription);
+            GC.KeepAlive(callback);
             return true;
         }
         catch (Exception ex)
@@ -349,6 +367,9 @@ public static class MobileDeviceService
 
         [DllImport(mdsPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "AMDeviceConnect")]
         public static extern int AMDeviceConnect(IntPtr device);
+
+        [DllImport(mdsPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "AMDeviceDisconnect")]
+        public static extern int AMDeviceDisconnect(IntPtr device);
 
         [DllImport(mdsPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "AMDeviceIsPaired")]
         [return: MarshalAs(UnmanagedType.I1)]

@@ -67,8 +67,10 @@ public class MuxCommands
         var bytes = encodedPairRecord.PairRecordData;
         if (bytes.Length == 0)
             throw new ServiceException(Status.NotPaired, "No pair record");
-        // Unlike GetPairRecord, this does not strip a leading BOM.
         var str = Encoding.UTF8.GetString(encodedPairRecord.PairRecordData);
+        // A UTF-8 BOM at the start decodes to U+FEFF, which would stop the plist parser.
+        if (str.StartsWith('\uFEFF'))
+            str = str.Substring(1);
         return PlistParser.Parse<PairRecordData>(str);
     }
 
@@ -173,32 +175,39 @@ public class MuxCommands
     internal static Stream Connect(DeviceInfo device, int port, bool enableSSL = true)
     {
         var stream = StreamHelper.ConnectMux();
-
-        var pairRecord = ReadPairRecord(stream, device.Properties.SerialNumber);
-
-        // Byte-swaps the low 16 bits into network order, as the multiplexer expects. On
-        // little-endian, 62078 (0xF27E) gives bytes 7E F2, which become F2 7E and read back as
-        // 0x7EF2 = 32498.
-        var bytes = BitConverter.GetBytes(port).Take(2).Reverse().ToArray();
-
-        var portNum = BitConverter.ToUInt16(bytes);
-        var connectRequest = new ConnectRequest
+        try
         {
-            MessageType = "Connect",
-            BundleID = "com.miberen.secure",
-            ClientVersionString = "1.2.3",
-            ProgName = "miberen",
-            LibUSBMuxVersion = 3,
-            DeviceID = device.DeviceID,
-            PortNumber = portNum
-        };
-        stream.SendReceive<ConnectResponse>(connectRequest);
+            var pairRecord = ReadPairRecord(stream, device.Properties.SerialNumber);
 
-        var outStream = stream;
-        if (enableSSL)
-        {
-            outStream = CryptoUtil.EnableSSLOnStream(stream, pairRecord);
+            // Byte-swaps the low 16 bits into network order, as the multiplexer expects. On
+            // little-endian, 62078 (0xF27E) gives bytes 7E F2, which become F2 7E and read back as
+            // 0x7EF2 = 32498.
+            var bytes = BitConverter.GetBytes(port).Take(2).Reverse().ToArray();
+
+            var portNum = BitConverter.ToUInt16(bytes);
+            var connectRequest = new ConnectRequest
+            {
+                MessageType = "Connect",
+                BundleID = "com.miberen.secure",
+                ClientVersionString = "1.2.3",
+                ProgName = "miberen",
+                LibUSBMuxVersion = 3,
+                DeviceID = device.DeviceID,
+                PortNumber = portNum
+            };
+            stream.SendReceive<ConnectResponse>(connectRequest);
+
+            var outStream = stream;
+            if (enableSSL)
+            {
+                outStream = CryptoUtil.EnableSSLOnStream(stream, pairRecord);
+            }
+            return outStream;
         }
-        return outStream;
+        catch
+        {
+            stream.Dispose();
+            throw;
+        }
     }
 }

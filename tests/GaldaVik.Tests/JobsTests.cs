@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using Certify.Auth.Utils;
 using UsbMux;
 using Xunit;
@@ -56,6 +57,10 @@ public class JobsTests : IDisposable
     [Fact]
     public void GetBatteryCapacityReadsTheLevel()
     {
+        Assert.Equal("87", Main.GetBatteryCapacity(Supervised, thumbprint));
+
+        // a pair record kept with a UTF-8 byte-order mark
+        mux.Devices[0].PairRecord = [.. Encoding.UTF8.GetPreamble(), .. mux.Devices[0].PairRecord];
         Assert.Equal("87", Main.GetBatteryCapacity(Supervised, thumbprint));
     }
 
