@@ -91,12 +91,14 @@ namespace PririVik
                             }
                             else if (cmd.Operation == "offLight")
                             {
-                                SendLEDOffCommand(cmd.DeviceList);
+                                // Awaited, so a refresh queued next does not rebuild the device
+                                // lists while this removes from them.
+                                await SendLEDOffCommand(cmd.DeviceList);
                             }
                             else if (cmd.Operation == "list")
                             {
-                                // Only "list" is awaited, so a device refresh finishes before the
-                                // next command is taken.
+                                // Awaited, so a device refresh finishes before the next command
+                                // is taken.
                                 await GetDevices();
                             }
                         }
@@ -445,7 +447,7 @@ namespace PririVik
                 CreateNoWindow = true,
             };
 
-            var processComm = new Process()
+            using var processComm = new Process()
             {
                 StartInfo = startInfoComm
             };
@@ -472,8 +474,8 @@ namespace PririVik
             processComm.BeginOutputReadLine();
             processComm.BeginErrorReadLine();
 
-            // Waits up to 20 × 500 ms = 10 seconds; a process still running after that is left
-            // alone and false is returned.
+            // Waits up to 20 × 500 ms = 10 seconds; a process still running after that is killed
+            // and false is returned.
             int loop = 20;
             while (loop-- > 0)
             {
@@ -484,7 +486,10 @@ namespace PririVik
                 }
             }
 
-            return processComm.HasExited;
+            var exited = processComm.HasExited;
+            if (!exited)
+                processComm.Kill();
+            return exited;
 
         }
 
@@ -674,8 +679,8 @@ namespace PririVik
             else
                 deviceStatus = 0;
 
-            // The OS sent is always "iOS" here, whatever the device reports.
-            await DamServerApi.Instance.DeviceMapping(matchedDevice.SerialNumber, "iOS", deviceStatus, matchedDevice.DockLocation, matchedDevice.ActualPort.ToString(), true);
+            // The OS sent is the one the device list reports for this device.
+            await DamServerApi.Instance.DeviceMapping(matchedDevice.SerialNumber, matchedDevice.Product, deviceStatus, matchedDevice.DockLocation, matchedDevice.ActualPort.ToString(), true);
 
         }
 
@@ -885,7 +890,7 @@ namespace PririVik
                     CreateNoWindow = true,
                 };
 
-                var processList = new Process()
+                using var processList = new Process()
                 {
                     StartInfo = startInfo
                 };
@@ -924,6 +929,7 @@ namespace PririVik
                 if (!procex)
                 {
                     log.Info($"GetPowersyncDevList process did not exit within 30seconds");
+                    processList.Kill();
                     // After a timeout the output so far is still parsed below, so partial or
                     // complete JSON can still be used.
                     devlistPowersync = devices;

@@ -90,7 +90,7 @@ namespace PririVik
             {
                 // Opens a read-only view of the registry's USB enumeration tree, which keeps
                 // entries for devices seen in the past as well as those attached now.
-                RegistryKey? baseKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB");
+                using RegistryKey? baseKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB");
 
                 if (baseKey?.SubKeyCount == 0)
                 {
@@ -104,12 +104,12 @@ namespace PririVik
                     // The target VID_PID
                     if (subKeyName.Contains("VID_" + vid) && subKeyName.Contains("PID_" + pid))
                     {
-                        RegistryKey? deviceKey = baseKey.OpenSubKey(subKeyName);
+                        using RegistryKey? deviceKey = baseKey.OpenSubKey(subKeyName);
                         if (deviceKey != null)
                         {
                             foreach (string subSubKeyName in deviceKey.GetSubKeyNames())
                             {
-                                RegistryKey? subKey = deviceKey.OpenSubKey(subSubKeyName);
+                                using RegistryKey? subKey = deviceKey.OpenSubKey(subSubKeyName);
                                 if (subKey != null)
                                 {
                                     // Attempt to fetch the "Address" value

@@ -167,7 +167,7 @@ namespace PririVik
                         var upn = userInfoAPIResponse.ResponseData.UserPrincipalName;
 
                         // This indexer throws KeyNotFoundException if the "pin" key is absent,
-                        // which ends the whole loop through the general catch.
+                        // which ends this loop through the general catch; the reader restarts.
                         if (userInfoAPIResponse.ResponseData.UserAuthFactors["pin"])
                         {
                             var UUID = userInfoAPIResponse.ResponseData.UniqueUserId;
@@ -228,6 +228,9 @@ namespace PririVik
             catch (Exception e)
             {
                 logger.Warn(e, "GetRfid exception");
+                // The reader is started again, so a failed tap does not stop it listening.
+                if (!cancellationToken.IsCancellationRequested)
+                    _ = new DamHelper().BeginRfidTask();
             }
             finally
             {

@@ -121,12 +121,12 @@ namespace PririVik
                 }
                 else
                 {
-                    logger.Warn($"SetPinWindow SetPin_Click ManageUserPin call failed reason - {enrollResponse.Error}");
+                    logger.Warn($"SetPinWindow SetPin_Click ManageUserPin call failed reason - {enrollResponse?.Error}");
                     // Both boxes are cleared so the user re-enters the PIN from scratch after a
                     // server rejection.
                     NewPinBox.Password = "";
                     ConfirmPinBox.Password = "";
-                    StatusTextBlock.Text = enrollResponse.Error;
+                    StatusTextBlock.Text = enrollResponse?.Error;
                 }
             }
             finally
@@ -237,6 +237,8 @@ namespace PririVik
 
             _idleTimer.Tick += IdleTimer_Tick;
             _idleTimer.Start();
+            // However the window closes, its timer stops with it.
+            this.Closed += (s, e) => _idleTimer.Stop();
 
             logger.Info("Setpinwindow InitializeIdleTimer Inactivity timer started on pin Screen.");
 

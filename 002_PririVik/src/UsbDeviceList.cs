@@ -29,90 +29,97 @@ namespace PririVik
                 logger.Trace("Failed to get device info set.");
                 return usbDevices;
             }
-            uint count = 0;
-            NativeMethods.SP_DEVINFO_DATA deviceInfoData = new NativeMethods.SP_DEVINFO_DATA();
-            deviceInfoData.cbSize = (uint)Marshal.SizeOf<NativeMethods.SP_DEVICE_INTERFACE_DATA>();
-            while (true)
+            try
             {
-                if (!NativeMethods.SetupDiEnumDeviceInfo(deviceInfoSet, count++, ref deviceInfoData))
+                uint count = 0;
+                NativeMethods.SP_DEVINFO_DATA deviceInfoData = new NativeMethods.SP_DEVINFO_DATA();
+                deviceInfoData.cbSize = (uint)Marshal.SizeOf<NativeMethods.SP_DEVICE_INTERFACE_DATA>();
+                while (true)
                 {
-                    int lastWin32Error = Marshal.GetLastWin32Error();
-                    // 259 is ERROR_NO_MORE_ITEMS, the only error that stops the enumeration; any
-                    // other failure moves on to the next index.
-                    if ((uint)lastWin32Error == 259U)
+                    if (!NativeMethods.SetupDiEnumDeviceInfo(deviceInfoSet, count++, ref deviceInfoData))
                     {
-                        logger.Trace("No more devices found.");
-                        break;
-                    }
-                    continue;
-                }
-
-                StringBuilder curtDevInstanceId = new StringBuilder(512);
-                if (NativeMethods.CM_Get_Device_ID(deviceInfoData.DevInst, curtDevInstanceId, 512, 0) == 0 && curtDevInstanceId != null && vendorIds.Any(vendorId => curtDevInstanceId.ToString().IndexOf(vendorId, StringComparison.OrdinalIgnoreCase) >= 0))
-                {
-                    uint deviceinterfaceindex = 0;
-                    NativeMethods.SP_DEVICE_INTERFACE_DATA interfaceData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
-                    interfaceData.cbSize = Marshal.SizeOf<NativeMethods.SP_DEVICE_INTERFACE_DATA>();
-                    // Enumerate interfaces
-                    while (NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, ref deviceInfoData, ref deviceGuid, deviceinterfaceindex++, ref interfaceData))
-                    {
-                        byte[] propertyBuffer = new byte[4];
-                        uint propertyRegDataType;
-                        uint requiredSize;
-                        if (!NativeMethods.SetupDiGetDevicePropertyW(deviceInfoSet, ref deviceInfoData, ref NativeMethods.DEVPKEY_Device_Address, out propertyRegDataType, propertyBuffer, (uint)propertyBuffer.Length, out requiredSize, 0U))
+                        int lastWin32Error = Marshal.GetLastWin32Error();
+                        // 259 is ERROR_NO_MORE_ITEMS, the only error that stops the enumeration; any
+                        // other failure moves on to the next index.
+                        if ((uint)lastWin32Error == 259U)
                         {
-                            int lastError = Marshal.GetLastWin32Error();
-                            logger.Trace($"error: {lastError}");
+                            logger.Trace("No more devices found.");
+                            break;
                         }
-                        else
-                        {
-                            // DEVPKEY_Device_Address for a USB device is its port number on the
-                            // parent hub, used below as the connection index.
-                            var address = BitConverter.ToInt32(propertyBuffer, 0);
-                            byte[] pathBuffer = new byte[2048];
-                            uint pathPropertyRegDataType;
-                            uint pathRequiredSize;
-                            if (NativeMethods.SetupDiGetDevicePropertyW(deviceInfoSet, ref deviceInfoData, ref NativeMethods.DEVPKEY_Device_Parent, out pathPropertyRegDataType, pathBuffer, (uint)pathBuffer.Length, out pathRequiredSize, 0U))
-                            {
-                                // The parent id is a null-terminated UTF-16 string; the 2-byte
-                                // terminator is cut off from requiredSize.
-                                string parentDeviceInstanceId = Encoding.Unicode.GetString(pathBuffer, 0, (int)pathRequiredSize - 2);
-                                string hubDevicePath = FindUsbHubPath(parentDeviceInstanceId);
-                                if (string.IsNullOrEmpty(hubDevicePath))
-                                {
-                                    logger.Trace($"parent device path not found for hub: {parentDeviceInstanceId}, device: {curtDevInstanceId}, error: {Marshal.GetLastWin32Error()}");
-                                    continue;
-                                }
+                        continue;
+                    }
 
-                                using (var hubDeviceHandle = NativeMethods.CreateFile(hubDevicePath, NativeMethods.GENERIC_WRITE | NativeMethods.GENERIC_READ, NativeMethods.FILE_SHARE_WRITE | NativeMethods.FILE_SHARE_READ, IntPtr.Zero, NativeMethods.OPEN_EXISTING, 128U, IntPtr.Zero))
+                    StringBuilder curtDevInstanceId = new StringBuilder(512);
+                    if (NativeMethods.CM_Get_Device_ID(deviceInfoData.DevInst, curtDevInstanceId, 512, 0) == 0 && curtDevInstanceId != null && vendorIds.Any(vendorId => curtDevInstanceId.ToString().IndexOf(vendorId, StringComparison.OrdinalIgnoreCase) >= 0))
+                    {
+                        uint deviceinterfaceindex = 0;
+                        NativeMethods.SP_DEVICE_INTERFACE_DATA interfaceData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
+                        interfaceData.cbSize = Marshal.SizeOf<NativeMethods.SP_DEVICE_INTERFACE_DATA>();
+                        // Enumerate interfaces
+                        while (NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, ref deviceInfoData, ref deviceGuid, deviceinterfaceindex++, ref interfaceData))
+                        {
+                            byte[] propertyBuffer = new byte[4];
+                            uint propertyRegDataType;
+                            uint requiredSize;
+                            if (!NativeMethods.SetupDiGetDevicePropertyW(deviceInfoSet, ref deviceInfoData, ref NativeMethods.DEVPKEY_Device_Address, out propertyRegDataType, propertyBuffer, (uint)propertyBuffer.Length, out requiredSize, 0U))
+                            {
+                                int lastError = Marshal.GetLastWin32Error();
+                                logger.Trace($"error: {lastError}");
+                            }
+                            else
+                            {
+                                // DEVPKEY_Device_Address for a USB device is its port number on the
+                                // parent hub, used below as the connection index.
+                                var address = BitConverter.ToInt32(propertyBuffer, 0);
+                                byte[] pathBuffer = new byte[2048];
+                                uint pathPropertyRegDataType;
+                                uint pathRequiredSize;
+                                if (NativeMethods.SetupDiGetDevicePropertyW(deviceInfoSet, ref deviceInfoData, ref NativeMethods.DEVPKEY_Device_Parent, out pathPropertyRegDataType, pathBuffer, (uint)pathBuffer.Length, out pathRequiredSize, 0U))
                                 {
-                                    if (hubDeviceHandle.IsInvalid)
+                                    // The parent id is a null-terminated UTF-16 string; the 2-byte
+                                    // terminator is cut off from requiredSize.
+                                    string parentDeviceInstanceId = Encoding.Unicode.GetString(pathBuffer, 0, (int)pathRequiredSize - 2);
+                                    string hubDevicePath = FindUsbHubPath(parentDeviceInstanceId);
+                                    if (string.IsNullOrEmpty(hubDevicePath))
                                     {
-                                        logger.Trace($"Failed to open hub device: {hubDevicePath}, error: {Marshal.GetLastWin32Error()}");
+                                        logger.Trace($"parent device path not found for hub: {parentDeviceInstanceId}, device: {curtDevInstanceId}, error: {Marshal.GetLastWin32Error()}");
                                         continue;
                                     }
 
-                                    int portCount;
-                                    // The lookup uses parentDeviceInstanceId as the key but the
-                                    // store uses hubDevicePath, so the cached count is looked up
-                                    // under a different key.
-                                    if (!hubPortCount.TryGetValue(parentDeviceInstanceId, out portCount))
+                                    using (var hubDeviceHandle = NativeMethods.CreateFile(hubDevicePath, NativeMethods.GENERIC_WRITE | NativeMethods.GENERIC_READ, NativeMethods.FILE_SHARE_WRITE | NativeMethods.FILE_SHARE_READ, IntPtr.Zero, NativeMethods.OPEN_EXISTING, 128U, IntPtr.Zero))
                                     {
-                                        portCount = 0;
-                                        portCount = (int)GetPortCountForUsbHub(hubDeviceHandle);
-                                        hubPortCount[hubDevicePath] = portCount;
+                                        if (hubDeviceHandle.IsInvalid)
+                                        {
+                                            logger.Trace($"Failed to open hub device: {hubDevicePath}, error: {Marshal.GetLastWin32Error()}");
+                                            continue;
+                                        }
+
+                                        int portCount;
+                                        // The lookup uses parentDeviceInstanceId as the key but the
+                                        // store uses hubDevicePath, so the cached count is looked up
+                                        // under a different key.
+                                        if (!hubPortCount.TryGetValue(parentDeviceInstanceId, out portCount))
+                                        {
+                                            portCount = 0;
+                                            portCount = (int)GetPortCountForUsbHub(hubDeviceHandle);
+                                            hubPortCount[hubDevicePath] = portCount;
+                                        }
+                                        string serialno = GetDescriptor(hubDeviceHandle, (uint)address, 3);
+                                        string product = GetDescriptor(hubDeviceHandle, (uint)address, 2);
+                                        // Dictionary.Add throws if the same instance id is added
+                                        // twice, for example by a device with several matching
+                                        // interfaces.
+                                        usbDevices.Add(curtDevInstanceId.ToString(), new UsbDeviceInfo(curtDevInstanceId.ToString(), address, parentDeviceInstanceId, portCount, serialno, product));
                                     }
-                                    string serialno = GetDescriptor(hubDeviceHandle, (uint)address, 3);
-                                    string product = GetDescriptor(hubDeviceHandle, (uint)address, 2);
-                                    // Dictionary.Add throws if the same instance id is added
-                                    // twice, for example by a device with several matching
-                                    // interfaces.
-                                    usbDevices.Add(curtDevInstanceId.ToString(), new UsbDeviceInfo(curtDevInstanceId.ToString(), address, parentDeviceInstanceId, portCount, serialno, product));
                                 }
                             }
                         }
                     }
                 }
+            }
+            finally
+            {
+                NativeMethods.SetupDiDestroyDeviceInfoList(deviceInfoSet);
             }
             return usbDevices;
         }
@@ -172,11 +179,13 @@ namespace PririVik
 
                                 // The device path is stored as a null-terminated Unicode string after the 4-byte dwSize field.
                                 string devicePath = Marshal.PtrToStringAuto(new IntPtr(baseAddress + offset + 4));
+                                Marshal.FreeHGlobal(ptrDetail);
                                 return devicePath;
                             }
                             else
                             {
                                 logger.Trace($"Failed to get device interface detail for hub index {hubIndex}: {Marshal.GetLastWin32Error()}");
+                                Marshal.FreeHGlobal(ptrDetail);
                                 hubIndex++;
                             }
                         }
@@ -225,6 +234,7 @@ namespace PririVik
             if (!result)
             {
                 var lasterror = Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(ptrNodeInformation);
                 throw new Exception("DeviceIoControl failed.");
             }
 

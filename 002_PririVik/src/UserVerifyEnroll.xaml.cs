@@ -136,7 +136,7 @@ namespace PririVik
                 ComputerInfo.Initialize();
 
                 string email = this.UsernameBox.Text;
-                string password = this.PasswordBox.Password;
+                string password = _isPasswordVisible ? PasswordTextBox.Text : this.PasswordBox.Password;
 
                 bool interactive = true;
 
@@ -226,7 +226,7 @@ namespace PririVik
             try
             {
                 string username = UsernameBox.Text;
-                string password = PasswordBox.Password;
+                string password = _isPasswordVisible ? PasswordTextBox.Text : PasswordBox.Password;
                 logger.Info("UserVerifyEnroll EnrollRfid Making GetUserInfo call with username - " + username);
                 // Looks up the user by the typed name to get the server-side unique id the card is
                 // bound to. Code 1 means success, here and in the enroll responses below.
@@ -431,12 +431,12 @@ namespace PririVik
                 }
                 else
                 {
-                    logger.Warn("UserVerifyEnroll SetPin_Click ManageUserPin call failed reason - " + enrollPinResponse.Error);
+                    logger.Warn("UserVerifyEnroll SetPin_Click ManageUserPin call failed reason - " + enrollPinResponse?.Error);
                     // Both PIN fields are cleared on failure so the user must type and confirm
                     // again.
                     NewPinBox.Password = "";
                     ConfirmPinBox.Password = "";
-                    ShowStatusMessage(enrollPinResponse.Error, 15);
+                    ShowStatusMessage(enrollPinResponse?.Error, 15);
                 }
             }
             finally
@@ -537,9 +537,8 @@ namespace PririVik
             }
         }
         /// <summary>
-        /// The masked and plaintext boxes are synced only when toggling. Submit reads PasswordBox,
-        /// so text typed while the plaintext box is visible is not picked up until the view is
-        /// switched back.
+        /// The masked and plaintext boxes are synced only when toggling, so Submit reads whichever
+        /// box is visible.
         /// </summary>
         private void TogglePasswordButton_Click(object sender, RoutedEventArgs e)
         {
@@ -608,6 +607,8 @@ namespace PririVik
             _idleTimer.Tick += IdleTimer_Tick;
             logger.Info("UserVerifyEnroll IdleTimer_Tick Inactivity started on Password Screen.");
             _idleTimer.Start();
+            // However the window closes, its timer stops with it.
+            this.Closed += (s, e) => _idleTimer.Stop();
 
             // Reset timer on user interaction
             this.PreviewMouseMove += ResetIdleTimer;
