@@ -67,11 +67,8 @@ public class MuxCommands
         var bytes = encodedPairRecord.PairRecordData;
         if (bytes.Length == 0)
             throw new ServiceException(Status.NotPaired, "No pair record");
-        var str = Encoding.UTF8.GetString(encodedPairRecord.PairRecordData);
-        // A UTF-8 BOM at the start decodes to U+FEFF, which would stop the plist parser.
-        if (str.StartsWith('\uFEFF'))
-            str = str.Substring(1);
-        return PlistParser.Parse<PairRecordData>(str);
+        // GetPairRecord strips a leading BOM before parsing, as the plist parser needs.
+        return encodedPairRecord.GetPairRecord();
     }
 
     public static DeviceInfo? GetDevice(string serialNumber)
