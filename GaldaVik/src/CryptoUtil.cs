@@ -56,8 +56,7 @@ internal static class CryptoUtil
         X509Certificate2 CreatePFXFromCertificateAndPrivateKey(byte[] Certificate, byte[] PrivateKey) 
         { 
             var chaincert = X509Certificate2.CreateFromPem(Decode(Certificate), Decode(PrivateKey));
-            var outcert = new X509Certificate2(chaincert.Export(X509ContentType.Pfx));
-            return outcert;
+            return new X509Certificate2(chaincert.Export(X509ContentType.Pfx));
         }
 
         string Decode(byte[] input)
@@ -70,8 +69,7 @@ internal static class CryptoUtil
     {
         using var certStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         certStore.Open(OpenFlags.ReadOnly);
-        var certificates = certStore.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).FirstOrDefault();
-        return certificates;
+        return certStore.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).FirstOrDefault();
     }
     
     internal class Certificates
@@ -79,7 +77,7 @@ internal static class CryptoUtil
         // certificate private key signing algorithm
         private static HashAlgorithmName HashAlgorithmName = HashAlgorithmName.SHA1;
 
-        internal static byte[] x(string pem)
+        internal static byte[] PemToBytes(string pem)
         {
             return Encoding.UTF8.GetBytes(pem);
         }

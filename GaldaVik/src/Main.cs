@@ -56,7 +56,7 @@ public static class Main
         var cert = CryptoUtil.GetCertificateFromCertStore(thumbprint);
         using var cts = new CancellationTokenSource();
         cts.CancelAfter(TimeSpan.FromSeconds(30));
-       var r =  Task.Run(() =>
+        return Task.Run(() =>
         {
             try
             {
@@ -145,8 +145,7 @@ public static class Main
 
             return false;
 
-        }).GetAwaiter();
-        return r.GetResult();
+        }).GetAwaiter().GetResult();
     }
 
     /// <summary>
@@ -162,7 +161,7 @@ public static class Main
         // we need to call device api pair when it is removed or disconnected
         using var cts = new CancellationTokenSource();
         cts.CancelAfter(TimeSpan.FromSeconds(10));
-        var r = Task.Run(() =>
+        return Task.Run(() =>
             {
                 try
                 {
@@ -196,8 +195,7 @@ public static class Main
 
                  
             })
-            .GetAwaiter();
-        return r.GetResult();
+            .GetAwaiter().GetResult();
     }
     
     public static IDictionary<string, int> GetAllBatteryLevel(string thumbprint)

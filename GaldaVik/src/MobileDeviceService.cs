@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
 
 using Miberen.Utility.OS;
 using Miberen.Utility.Results;
@@ -73,11 +72,6 @@ public static class MobileDeviceService
     {
         try
         {
-            // This token source is not passed to anything. The real limit is the run-loop timeout
-            // further down.
-            var cts = new CancellationTokenSource();
-            cts.CancelAfter(TimeSpan.FromSeconds(5));
-
             IntPtr subscription = IntPtr.Zero;
 
             var runLoop = Native.CFRunLoopGetCurrent();
@@ -102,12 +96,12 @@ public static class MobileDeviceService
                         Native.CFRunLoopStop(runLoop);
                     }
                     bool paired = false;
-                    int conectResult = 0;
+                    int connectResult = 0;
                     int validatePairingResult = 0;
                     // The three steps run in this order and each needs the previous one to
                     // succeed. The logged codes show the first step that failed, and later steps
                     // keep 0 or false.
-                    if ((conectResult = Native.AMDeviceConnect(devicePtr)) == 0)
+                    if ((connectResult = Native.AMDeviceConnect(devicePtr)) == 0)
                     {
                         if (paired = Native.AMDeviceIsPaired(devicePtr))
                         {
@@ -117,16 +111,15 @@ public static class MobileDeviceService
                             }
                         }
                     }
-                    if (conectResult == 0)
+                    if (connectResult == 0)
                         Native.AMDeviceDisconnect(devicePtr);
-                    Logger.Trace("IsPaired: connected: {}, paired: {}, validated: {}", conectResult, paired, validatePairingResult);
+                    Logger.Trace("IsPaired: connected: {}, paired: {}, validated: {}", connectResult, paired, validatePairingResult);
                 }
             };
             Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
 
             // The mode string is created per call and released on return.
-            string mode = "kCFRunLoopDefaultMode";
-            using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, mode, Native.kCFStringEncodingUTF8));
+            using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
             // A 1.0 second window. A device that is not announced in that time counts as not
             // paired.
             Native.CFRunLoopRunInMode(cfMode.Handle, 1.0, false);
@@ -152,9 +145,6 @@ public static class MobileDeviceService
     {
         try
         {
-            var cts = new CancellationTokenSource();
-            cts.CancelAfter(TimeSpan.FromSeconds(10));
-
             IntPtr subscription = IntPtr.Zero;
             var runLoop = Native.CFRunLoopGetCurrent();
             DeviceNotificationCallbackInfo callback = (info, cookie) =>
@@ -174,13 +164,13 @@ public static class MobileDeviceService
                     Logger.Trace("WaitForDevice dis-connected, serialNumber:{}", connectedSerialNumber);
                 }
             };
-            int conectResult = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
-            Logger.Trace("Subscribe result: {result}, {subscription}", conectResult, subscription);
+            int result = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
+            Logger.Trace("Subscribe result: {result}, {subscription}", result, subscription);
 
             // The run-loop result is assigned but not inspected, so the three outcomes (stopped,
             // timed out, finished) all return true.
             using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
-            conectResult = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
+            result = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
             Native.AMDeviceNotificationUnsubscribe(subscription);
             GC.KeepAlive(callback);
             return true;
@@ -200,9 +190,6 @@ public static class MobileDeviceService
     {
         try
         {
-            var cts = new CancellationTokenSource();
-            cts.CancelAfter(TimeSpan.FromSeconds(10));
-
             IntPtr subscription = IntPtr.Zero;
             var runLoop = Native.CFRunLoopGetCurrent();
             DeviceNotificationCallbackInfo callback = (info, cookie) =>
@@ -217,10 +204,10 @@ public static class MobileDeviceService
                     }
                 }
             };
-            int conectResult = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
-            Logger.Trace("Subscribe result: {result}, {subscription}", conectResult, subscription);
+            int result = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
+            Logger.Trace("Subscribe result: {result}, {subscription}", result, subscription);
             using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
-            conectResult = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
+            result = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
             Native.AMDeviceNotificationUnsubscribe(subscription);
             GC.KeepAlive(callback);
             return true;
@@ -239,9 +226,6 @@ public static class MobileDeviceService
     {
         try
         {
-            var cts = new CancellationTokenSource();
-            cts.CancelAfter(TimeSpan.FromSeconds(10));
-
             IntPtr subscription = IntPtr.Zero;
             var runLoop = Native.CFRunLoopGetCurrent();
             DeviceNotificationCallbackInfo callback = (info, cookie) =>
@@ -258,10 +242,10 @@ public static class MobileDeviceService
                     }
                 }
             };
-            int conectResult = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
-            Logger.Trace("WaitForDisconnect Subscribe result: {result}, {subscription}", conectResult, subscription);
+            int result = Native.AMDeviceNotificationSubscribe(callback, 0, 0, 0, out subscription);
+            Logger.Trace("WaitForDisconnect Subscribe result: {result}, {subscription}", result, subscription);
             using var cfMode = new CFStringRef(Native.CFStringCreateWithCString(IntPtr.Zero, Native.kCFRunLoopDefaultMode, Native.kCFStringEncodingUTF8));
-            conectResult = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
+            result = Native.CFRunLoopRunInMode(cfMode.Handle, 120.0, false);
             Native.AMDeviceNotificationUnsubscribe(subscription);
             GC.KeepAlive(callback);
             return true;
@@ -286,8 +270,6 @@ public static class MobileDeviceService
         // This is a worst-case byte count for UTF-8 and does not include the terminator, so a
         // string that fills the whole maximum can make CFStringGetCString fail and give null.
         int bufferSize = Native.CFStringGetMaximumSizeForEncoding(length, Native.kCFStringEncodingUTF8);
-        // This buffer is allocated but not used. The StringBuilder receives the text.
-        byte[] buffer = new byte[bufferSize];
         string result = null;
 
         // An empty CFString gives a size of 0 and so returns null rather than "", but it is still
@@ -335,11 +317,8 @@ public static class MobileDeviceService
         [DllImport(cfPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "CFRunLoopRunInMode")]
         public static extern int CFRunLoopRunInMode(IntPtr mode, double seconds, bool returnAfterSourceHandled);
 
-        /// <summary>
-        /// Despite the parameter name, it expects the run loop from CFRunLoopGetCurrent.
-        /// </summary>
         [DllImport(cfPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "CFRunLoopStop")]
-        public static extern int CFRunLoopStop(IntPtr subscription);
+        public static extern int CFRunLoopStop(IntPtr runLoop);
 
         [DllImport(mdsPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "AMDeviceNotificationSubscribe")]
         internal static extern int AMDeviceNotificationSubscribe(DeviceNotificationCallbackInfo callback, uint unused1, uint unused2, uint unused3, out IntPtr notification);

@@ -22,8 +22,7 @@ public class MuxCommands
     internal static Stream ConnectService(string serialNumber, string serviceName)
     {
         (var device, var sessionRes) = StartService(serialNumber, serviceName);
-        var stream = Connect(device, sessionRes.Port);
-        return stream;
+        return Connect(device, sessionRes.Port);
     }
 
     internal static void ConnectLockDown(Stream stream, DeviceInfo device)
@@ -74,9 +73,7 @@ public class MuxCommands
     public static DeviceInfo? GetDevice(string serialNumber)
     {
         using var stream = StreamHelper.ConnectMux();
-        var device = FindDevice(stream, serialNumber);
-
-        return device;
+        return FindDevice(stream, serialNumber);
     }
 
     /// <summary>
@@ -128,8 +125,7 @@ public class MuxCommands
             Service = serviceName
         };
 
-        var response = sslStream.SendReceive<StartServiceResponse>(request);
-        return response;
+        return sslStream.SendReceive<StartServiceResponse>(request);
     }
 
     private static PairRecordData ReadPairRecordCommand(Stream stream, DeviceInfo device)
@@ -144,8 +140,7 @@ public class MuxCommands
             LibUSBMuxVersion = 3
         };
         var encodedPairRecord = stream.SendReceive<EncodedPairRecordData>(pairRecordReq);
-        var pairRecord = encodedPairRecord.GetPairRecord();
-        return pairRecord;
+        return encodedPairRecord.GetPairRecord();
     }
 
     public static StartSessionResponse StartSession(Stream stream, PairRecordData pairRecord)

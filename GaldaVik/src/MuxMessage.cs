@@ -72,8 +72,7 @@ public class EncodedPairRecordData
         {
             str = str.Substring(1);
         }
-        var record = PlistParser.Parse<PairRecordData>(str);
-        return record;
+        return PlistParser.Parse<PairRecordData>(str);
     }
 }
 

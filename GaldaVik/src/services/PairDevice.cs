@@ -27,9 +27,9 @@ public static class PairDevice
             var certificates = CryptoUtil.Certificates.CreatePairingCertificates(Encoding.UTF8.GetString(publicKey.Value));
             var record = new PairRecordData
             {
-                DeviceCertificate = CryptoUtil.Certificates.x(certificates.DeviceCert),
-                HostCertificate = CryptoUtil.Certificates.x(certificates.HostCert),
-                RootCertificate = CryptoUtil.Certificates.x(certificates.RootCert),
+                DeviceCertificate = CryptoUtil.Certificates.PemToBytes(certificates.DeviceCert),
+                HostCertificate = CryptoUtil.Certificates.PemToBytes(certificates.HostCert),
+                RootCertificate = CryptoUtil.Certificates.PemToBytes(certificates.RootCert),
                 HostID = Guid.NewGuid().ToString().ToUpperInvariant(),
                 SystemBUID = buid
             };
@@ -48,8 +48,8 @@ public static class PairDevice
             }
 
             record.EscrowBag = response.EscrowBag;
-            record.HostPrivateKey = CryptoUtil.Certificates.x(certificates.HostPrivateKey);
-            record.RootPrivateKey = CryptoUtil.Certificates.x(certificates.RootPrivateKey);
+            record.HostPrivateKey = CryptoUtil.Certificates.PemToBytes(certificates.HostPrivateKey);
+            record.RootPrivateKey = CryptoUtil.Certificates.PemToBytes(certificates.RootPrivateKey);
             using var mux = StreamHelper.ConnectMux();
             mux.SendReceive<string>(new SavePairRecordRequest
             {
