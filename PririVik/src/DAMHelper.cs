@@ -261,10 +261,10 @@ namespace PririVik
         /// <returns>A dictionary of serial numbers and battery percentages, or null if no devices are found.</returns>
         public IDictionary<string, int> GetAllBatteryLevel()
         {
-            var (damBundleIdentifier, mobApp, InactivityTimer, additionalDelay) = GetDamParams();
+            var (certificateThumbprint, mobApp, InactivityTimer, additionalDelay) = GetDamParams();
 
             // Get all device battery levels
-            var devices = GaldaVik.Main.GetAllBatteryLevel(damBundleIdentifier);
+            var devices = GaldaVik.Main.GetAllBatteryLevel(certificateThumbprint);
             // Null, not an empty dictionary, means no battery data; GetBattery turns that into 0
             // for every device.
             if (devices == null || devices.Count() == 0)
@@ -350,8 +350,8 @@ namespace PririVik
                         log.Info("Powersync error, no devices or powersync app not found");
                         return;
                     }
-                    var drProert = new DeviceRegistry();
-                    var filtereddeves = drProert.ListFilteredPowerSyncDevices();
+                    var deviceRegistry = new DeviceRegistry();
+                    var filteredDevices = deviceRegistry.ListFilteredPowerSyncDevices();
 
                     // Get all battery levels once for efficiency
                     try
@@ -367,16 +367,16 @@ namespace PririVik
                     foreach (var devinfo in devlistPowersync)
                     {
 
-                        var filterdev = filtereddeves?.Find(x => x.SerialNumber == devinfo.SerialNumber);
-                        var actdev = devinfo.OS;
+                        var filteredDevice = filteredDevices?.Find(x => x.SerialNumber == devinfo.SerialNumber);
+                        var deviceOS = devinfo.OS;
                         // OS source order: PowerSync output, then the device registry filter, then
                         // "Unknown".
-                        if (string.IsNullOrEmpty(actdev))
+                        if (string.IsNullOrEmpty(deviceOS))
                         {
-                            actdev = filterdev?.OS;
-                            if (string.IsNullOrEmpty(actdev))
+                            deviceOS = filteredDevice?.OS;
+                            if (string.IsNullOrEmpty(deviceOS))
                             {
-                                actdev = "Unknown";
+                                deviceOS = "Unknown";
                             }
                         }
 
@@ -385,13 +385,13 @@ namespace PririVik
                         {
                             ActualPort = devinfo.portNumber,
                             SerialNumber = devinfo.SerialNumber,
-                            Product = actdev,
+                            Product = deviceOS,
                             LocationId = devinfo.locationId,
                             DockLocation = devinfo.DockLocation,
                             BatteryPercentage = GetBattery(devinfo.SerialNumber, alldevs)
 
                         });
-                        listIdentifiers.Add(new Identifiers() { identifier = devinfo.SerialNumber, devicetype = actdev });
+                        listIdentifiers.Add(new Identifiers() { identifier = devinfo.SerialNumber, devicetype = deviceOS });
                     }
                     log.Info($"GetDevices devlistUsbenum list - {JsonSerializer.Serialize(devlistUsbenum)}");
                 }
@@ -516,7 +516,7 @@ namespace PririVik
                     return;
                 }
 
-                log.Info($"SendLEDGreenCommand matched device {devname} found, devlist:{JsonSerializer.Serialize(devlistUsbenum)}"); ;
+                log.Info($"SendLEDGreenCommand matched device {devname} found, devlist:{JsonSerializer.Serialize(devlistUsbenum)}");
                 string commands = $"--led=on --location={matchedDevice.DockLocation} --port={matchedDevice.ActualPort} --color=green";
 
                 log.Info($"SendLEDGreenCommand executing powersync cmd: {commands}");
@@ -719,8 +719,7 @@ namespace PririVik
                 // when the token is cancelled.
                 Task.Run(() =>
                 {
-                    var RFIDHelperObj = new RFIDHelper();
-                    return RFIDHelperObj.LoginRfidTask(RfidCancellationTokenSource.Token);
+                    return new RFIDHelper().LoginRfidTask(RfidCancellationTokenSource.Token);
                 }, RfidCancellationTokenSource.Token);
 
             }
@@ -760,9 +759,9 @@ namespace PririVik
             }
         }
 
-        private (string damBundleIdentifier, string mobApp, int InactivityTimer, int additionalDelay) GetDamParams()
+        private (string certificateThumbprint, string mobApp, int InactivityTimer, int additionalDelay) GetDamParams()
         {
-            string damBundleIdentifier = string.Empty;
+            string certificateThumbprint = string.Empty;
             string mobApp = string.Empty;
             // The inactivity timer here is always 20 seconds; only the delay comes from
             // configuration, with 15 seconds as the default.
@@ -772,9 +771,7 @@ namespace PririVik
             {
                 //BundleAlias
                 AdvConfiguration advConfig = LifeCycleManager.GetAdvConfig();
-                // The certificate thumbprint setting is what is used as the bundle identifier for
-                // the battery and launch calls.
-                damBundleIdentifier = advConfig?.CertificateThumbprint ?? string.Empty;
+                certificateThumbprint = advConfig?.CertificateThumbprint ?? string.Empty;
                 mobApp = advConfig?.MobileAppBundleIdentifier ?? string.Empty;
                 additionalDelay = advConfig?.AdditionalDelay ?? 15;
             }
@@ -782,17 +779,17 @@ namespace PririVik
             {
 
             }
-            return (damBundleIdentifier, mobApp, InactivityTimer, additionalDelay);
+            return (certificateThumbprint, mobApp, InactivityTimer, additionalDelay);
         }
         /// <summary>
         /// Sets up the device so the mobile app launches when it is inserted.
         /// </summary>
         public bool SetProfile(string udid)
         {
-            var (damBundleIdentifier, mobApp, InactivityTimer, additionalDelay) = GetDamParams();
+            var (certificateThumbprint, mobApp, InactivityTimer, additionalDelay) = GetDamParams();
 
 
-            return GaldaVik.Main.LaunchOnDeviceInsert(udid, damBundleIdentifier, mobApp, InactivityTimer, additionalDelay);
+            return GaldaVik.Main.LaunchOnDeviceInsert(udid, certificateThumbprint, mobApp, InactivityTimer, additionalDelay);
         }
         private async Task StartPickupTimer(string devid, int port)
         {
@@ -920,13 +917,13 @@ namespace PririVik
 
                 // Up to 60 × 500 ms = 30 seconds for the list command.
                 int loop = 60;
-                bool procex = false;
-                while (!procex && loop-- > 0)
+                bool exited = false;
+                while (!exited && loop-- > 0)
                 {
-                    procex = processList.WaitForExit(500);
+                    exited = processList.WaitForExit(500);
                 }
 
-                if (!procex)
+                if (!exited)
                 {
                     log.Info($"GetPowersyncDevList process did not exit within 30seconds");
                     processList.Kill();

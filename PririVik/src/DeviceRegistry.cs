@@ -183,9 +183,9 @@ namespace PririVik
             return result;
         }
 
-        public List<Identifiers> ListIdentifiers1()
+        public List<Identifiers> ListIdentifiers()
         {
-            var identifierDict = new List<Identifiers>();
+            var identifiers = new List<Identifiers>();
             var pnpList = Task.Run(() => ListPnp()).GetAwaiter().GetResult();
 
             foreach (var (vid, pid, devicetype) in deviceMappings)
@@ -195,11 +195,11 @@ namespace PririVik
                 {
                     if (pnpList.Contains(kvp.Key))
                     {
-                        identifierDict.Add(new Identifiers { identifier = kvp.Key, devicetype = devicetype });
+                        identifiers.Add(new Identifiers { identifier = kvp.Key, devicetype = devicetype });
                     }
                 }
             }
-            return identifierDict;
+            return identifiers;
         }
     }
 
