@@ -49,8 +49,8 @@ namespace PririVik
                         continue;
                     }
 
-                    StringBuilder curtDevInstanceId = new StringBuilder(512);
-                    if (NativeMethods.CM_Get_Device_ID(deviceInfoData.DevInst, curtDevInstanceId, 512, 0) == 0 && curtDevInstanceId != null && vendorIds.Any(vendorId => curtDevInstanceId.ToString().IndexOf(vendorId, StringComparison.OrdinalIgnoreCase) >= 0))
+                    StringBuilder deviceInstanceId = new StringBuilder(512);
+                    if (NativeMethods.CM_Get_Device_ID(deviceInfoData.DevInst, deviceInstanceId, 512, 0) == 0 && deviceInstanceId != null && vendorIds.Any(vendorId => deviceInstanceId.ToString().IndexOf(vendorId, StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         uint deviceinterfaceindex = 0;
                         NativeMethods.SP_DEVICE_INTERFACE_DATA interfaceData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
@@ -82,7 +82,7 @@ namespace PririVik
                                     string hubDevicePath = FindUsbHubPath(parentDeviceInstanceId);
                                     if (string.IsNullOrEmpty(hubDevicePath))
                                     {
-                                        logger.Trace($"parent device path not found for hub: {parentDeviceInstanceId}, device: {curtDevInstanceId}, error: {Marshal.GetLastWin32Error()}");
+                                        logger.Trace($"parent device path not found for hub: {parentDeviceInstanceId}, device: {deviceInstanceId}, error: {Marshal.GetLastWin32Error()}");
                                         continue;
                                     }
 
@@ -100,8 +100,7 @@ namespace PririVik
                                         // under a different key.
                                         if (!hubPortCount.TryGetValue(parentDeviceInstanceId, out portCount))
                                         {
-                                            portCount = 0;
-                                            portCount = (int)GetPortCountForUsbHub(hubDeviceHandle);
+                                            portCount = GetPortCountForUsbHub(hubDeviceHandle);
                                             hubPortCount[hubDevicePath] = portCount;
                                         }
                                         string serialno = GetDescriptor(hubDeviceHandle, (uint)address, 3);
@@ -109,7 +108,7 @@ namespace PririVik
                                         // Dictionary.Add throws if the same instance id is added
                                         // twice, for example by a device with several matching
                                         // interfaces.
-                                        usbDevices.Add(curtDevInstanceId.ToString(), new UsbDeviceInfo(curtDevInstanceId.ToString(), address, parentDeviceInstanceId, portCount, serialno, product));
+                                        usbDevices.Add(deviceInstanceId.ToString(), new UsbDeviceInfo(deviceInstanceId.ToString(), address, parentDeviceInstanceId, portCount, serialno, product));
                                     }
                                 }
                             }
@@ -129,7 +128,7 @@ namespace PririVik
         {
             Guid hubGuid = NativeMethods.GUID_DEVINTERFACE_USB_HUB;
             IntPtr hubInfoSet = IntPtr.Zero;
-            uint hubIndex = (uint)0;
+            uint hubIndex = 0;
             NativeMethods.SP_DEVINFO_DATA devInfoData = new NativeMethods.SP_DEVINFO_DATA();
             devInfoData.cbSize = (uint)Marshal.SizeOf<NativeMethods.SP_DEVINFO_DATA>();
 
@@ -156,15 +155,12 @@ namespace PririVik
                         interfaceData.cbSize = Marshal.SizeOf(interfaceData);
 
                         // Get interface path for this hub
-                        uint interfaceIndex = (uint)0;
+                        uint interfaceIndex = 0;
                         while (NativeMethods.SetupDiEnumDeviceInterfaces(hubInfoSet, ref devInfoData, ref hubGuid, interfaceIndex++, ref interfaceData))
                         {
                             // Retrieve the device interface detail
                             NativeMethods.SetupDiGetDeviceInterfaceDetail(hubInfoSet, ref interfaceData, IntPtr.Zero, 0, out uint requiredSize, IntPtr.Zero);
 
-                            NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA detailData = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
-                            // dwSize must be set to the size of SP_DEVICE_INTERFACE_DETAIL_DATA structure.
-                            detailData.cbSize = 8;
                             IntPtr ptrDetail = Marshal.AllocHGlobal((int)requiredSize);
                             // cbSize of 8 matches the 64-bit SP_DEVICE_INTERFACE_DETAIL_DATA; a
                             // 32-bit process expects 6.
@@ -204,14 +200,14 @@ namespace PririVik
         {
             int nBytes;
             IntPtr ptrNodeInformation;
-            int success;
+            int bytesReturned;
 
             // Prepare the USB_NODE_INFORMATION structure.
             NativeMethods.USB_NODE_INFORMATION nodeInformation = new NativeMethods.USB_NODE_INFORMATION();
             nodeInformation.NodeType = NativeMethods.USB_HUB_NODE.UsbHub;
-            NativeMethods.UsbNodeUnion ununion = new NativeMethods.UsbNodeUnion();
-            ununion.HubInformation = new NativeMethods.USB_HUB_INFORMATION();
-            nodeInformation.u = ununion;
+            NativeMethods.UsbNodeUnion nodeUnion = new NativeMethods.UsbNodeUnion();
+            nodeUnion.HubInformation = new NativeMethods.USB_HUB_INFORMATION();
+            nodeInformation.u = nodeUnion;
 
             // Calculate size needed for the control transfer.
             nBytes = Marshal.SizeOf(nodeInformation);
@@ -228,12 +224,11 @@ namespace PririVik
                 nBytes,
                 ptrNodeInformation,
                 nBytes,
-                out success,
+                out bytesReturned,
                 IntPtr.Zero);
 
             if (!result)
             {
-                var lasterror = Marshal.GetLastWin32Error();
                 Marshal.FreeHGlobal(ptrNodeInformation);
                 throw new Exception("DeviceIoControl failed.");
             }
@@ -280,7 +275,7 @@ namespace PririVik
             if (result)
             {
                 // The device descriptor is now in the buffer, starting after the request structure
-                NativeMethods.USB_STRING_DESCRIPTOR descriptorData = (NativeMethods.USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(new IntPtr(ptrRequest.ToInt64() + Marshal.SizeOf(request)), typeof(NativeMethods.USB_STRING_DESCRIPTOR));
+                NativeMethods.USB_STRING_DESCRIPTOR descriptorData = Marshal.PtrToStructure<NativeMethods.USB_STRING_DESCRIPTOR>(new IntPtr(ptrRequest.ToInt64() + Marshal.SizeOf(request)));
 
                 output = descriptorData.bString;
             }
