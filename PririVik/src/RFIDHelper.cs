@@ -121,13 +121,11 @@ namespace PririVik
 
                     // Each accepted tap gets a new id, shared by the server API and NLog's
                     // "AppGuid" so that all log lines for this tap correlate.
-                    Guid guidValue = Guid.NewGuid();
-                    DamServerApi.Instance.AgentLogId = guidValue.ToString();
+                    DamServerApi.Instance.AgentLogId = Guid.NewGuid().ToString();
                     NLog.GlobalDiagnosticsContext.Set("AppGuid", DamServerApi.Instance.AgentLogId);
-                    DamServerApi DamServerApiHelper = DamServerApi.Instance;
                     EventAggregator.Publish<TapCardStatusMessage>(new TapCardStatusMessage("Verifying User details"));
                     //get user details
-                    DamServerApi.UserInfoResponse userInfoAPIResponse = Task.Run(() => DamServerApiHelper.GetUserInfo(rfidData.CardData, true)).Result;
+                    DamServerApi.UserInfoResponse userInfoAPIResponse = Task.Run(() => DamServerApi.Instance.GetUserInfo(rfidData.CardData, true)).Result;
 
                     // AllowBadgeEnrollment is trimmed and only the exact value "1" turns badge
                     // enrollment on.
@@ -184,10 +182,9 @@ namespace PririVik
                             // Records the last user before registering, so the transaction is
                             // logged even when registration then fails.
                             await DamServerApi.Instance.AddTransaction(UUID, 221, "Update Last UserId");
-                            DamHelper DamFuncHelper = new DamHelper();
                             EventAggregator.Publish<TapCardStatusMessage>(new TapCardStatusMessage("Assigning Device"));
                             logger.Info("GetRfid user authentication completed, going for device register.");
-                            bool result = await DamFuncHelper.RegisterDevice(UUID);
+                            bool result = await new DamHelper().RegisterDevice(UUID);
                             // Only a successful registration ends the loop with AuthResult true; a
                             // failure goes back to waiting for a tap.
                             if (result)
@@ -266,12 +263,12 @@ namespace PririVik
         private Task ShowEnrollmentWindowAsync(Func<Window> windowFactory)
         {
             var tcs = new TaskCompletionSource<object>();
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 var window = windowFactory();
                 window.Closed += (_, __) => tcs.TrySetResult(null);
                 window.Show();
-            }));
+            });
             return tcs.Task;
         }
     }

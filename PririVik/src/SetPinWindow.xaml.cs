@@ -7,6 +7,7 @@ using System.Windows.Input;
 using NLog;
 using System.Windows.Media.Imaging;
 using Certify.Auth.Utils;
+using Certify.Auth.Utils.DataModels;
 using System.Windows.Threading;
 using static Certify.Auth.Utils.DamServerApi;
 
@@ -103,8 +104,8 @@ namespace PririVik
                 var enrollResponse = await DamServerApi.Instance.EnrollIdentifier(
                     _uniqueUserId,   // The unique user ID
                     newPin,          // New 6-digit PIN
-                    2,
-                    0,
+                    (int)AuthFactorType.PIN,
+                    (int)Identifier_Enrollment_State.ACTIVE,
                     true
                 );
 
@@ -113,10 +114,9 @@ namespace PririVik
                 {
                     logger.Info($"SetPinWindow SetPin_Click User's pin set successfully. Going to assign Device.");
                     StatusTextBlock.Text = "PIN set successfully.";
-                    DamHelper Dam = new DamHelper();
                     // The device is registered only after the PIN is accepted, and the window
                     // closes after registration completes.
-                    await Dam.RegisterDevice(_uniqueUserId);
+                    await new DamHelper().RegisterDevice(_uniqueUserId);
                     this.Close();
                 }
                 else
@@ -189,9 +189,9 @@ namespace PririVik
                                 imgCompanyLogo.Source = bi;
                             });
                         }
-                        catch (Exception x1)
+                        catch (Exception ex)
                         {
-                            logger.Warn($"LoadCompanyLogo dispatcher exception, {x1.Message}");
+                            logger.Warn($"LoadCompanyLogo dispatcher exception, {ex.Message}");
                         }
                     });
                 }
@@ -218,9 +218,9 @@ namespace PririVik
                 }
 
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                logger.Warn($"LoadCompanyLogo exception, {x1.Message}");
+                logger.Warn($"LoadCompanyLogo exception, {ex.Message}");
             }
         }
 

@@ -36,9 +36,9 @@ namespace PririVik
                 log.Trace($"Window_Loaded enter");
                 StartTimer();
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                log.Warn($"Exception on Window_Loaded, {x1.Message}");
+                log.Warn($"Exception on Window_Loaded, {ex.Message}");
             }
         }
 
@@ -56,9 +56,9 @@ namespace PririVik
                 timer.Tick += Timer_Tick;
                 timer.Start();
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                log.Trace($"Exception on StartTimer, {x1.Message}");
+                log.Trace($"Exception on StartTimer, {ex.Message}");
             }
         }
 
@@ -111,9 +111,9 @@ namespace PririVik
                     CheckPickupStatus();
                 }
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                log.Trace($"Exception on Timer_Tick, {x1.Message}");
+                log.Trace($"Exception on Timer_Tick, {ex.Message}");
             }
         }
 
@@ -127,11 +127,10 @@ namespace PririVik
         {
             try
             {
-                var enumUsbDevices = new DeviceRegistry();
-                var Devices = enumUsbDevices.ListFilteredPowerSyncDevices();
+                var devices = new DeviceRegistry().ListFilteredPowerSyncDevices();
 
                 // Case-insensitive serial match. Entries with a null serial never match.
-                var FilteredDevice = Devices.FirstOrDefault(d => d.SerialNumber?.ToLower() == DeviceName.ToLower());
+                var FilteredDevice = devices.FirstOrDefault(d => d.SerialNumber?.ToLower() == DeviceName.ToLower());
                 if (FilteredDevice == null)
                 {
                     log.Info($"CheckPickupStatus device '{DeviceName}' not found in the connected devices list. User may be picked up the device.");
@@ -139,10 +138,10 @@ namespace PririVik
                     IsPicked = true;
                 }
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
                 // On error IsPicked is left unchanged, so the countdown continues.
-                log.Error($"Exception in CheckPickupStatus {DeviceName}, {x1.Message}");
+                log.Error($"Exception in CheckPickupStatus {DeviceName}, {ex.Message}");
             }
         }
     }

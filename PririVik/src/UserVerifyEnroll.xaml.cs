@@ -291,8 +291,7 @@ namespace PririVik
             if (userInfoAPIResponse.ResponseData.UserAuthFactors["pin"])
             {
                 logger.Info("UserVerifyEnroll EnrollRfid User has pin enrolled.");
-                DamHelper dh = new DamHelper();
-                await dh.RegisterDevice(_uniqueUserId);
+                await new DamHelper().RegisterDevice(_uniqueUserId);
                 this.Close();
             }
             else
@@ -423,8 +422,7 @@ namespace PririVik
                     {
                         logger.Info("UserVerifyEnroll: PIN set successfully. Assigning device...");
                         ShowStatusMessage("PIN set successfully.", 15);
-                        DamHelper dh = new DamHelper();
-                        await dh.RegisterDevice(_uniqueUserId);
+                        await new DamHelper().RegisterDevice(_uniqueUserId);
                         this.Close();
 
                     }
@@ -456,8 +454,7 @@ namespace PririVik
         /// </summary>
         private bool IsTextNumeric(string text)
         {
-            int result;
-            return int.TryParse(text, out result);
+            return int.TryParse(text, out _);
         }
 
 
@@ -490,7 +487,7 @@ namespace PririVik
                 {
                     logger.Trace($"UserVerifyEnroll LoadCompanyLogo loading logo");
                     var  logobytes = File.ReadAllBytes(logoPath);
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         try
                         {
@@ -509,7 +506,7 @@ namespace PririVik
                         {
                             logger.Warn("UserVerifyEnroll LoadCompanyLogo dispatcher exception, " + ex.Message);
                         }
-                    }));
+                    });
                 }
 
                 if (loadDefaultLogo)
@@ -518,7 +515,7 @@ namespace PririVik
                     // load the default logo
                     var uriPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\Resources\\MibeRen.DefaultLogo.png";
                     var uri = new Uri(uriPath, UriKind.Absolute);
-                    imgCompanyLogo.Dispatcher.Invoke((Action)(() =>
+                    imgCompanyLogo.Dispatcher.Invoke(() =>
                     {
                         try
                         {
@@ -528,7 +525,7 @@ namespace PririVik
                         {
                             logger.Warn("UserVerifyEnroll LoadCompanyLogo exception on loading default icon in modern UI, " + ex.Message);
                         }
-                    }));
+                    });
                 }
             }
             catch (Exception ex)

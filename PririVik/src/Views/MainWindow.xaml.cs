@@ -62,21 +62,19 @@ namespace PririVik
                 StartUsbWatcher();
                 // Card-tap listening runs until this token is cancelled.
                 RfidCancellationTokenSource = new CancellationTokenSource();
-                var h = new RFIDHelper();
-                h.LoginRfidTask(RfidCancellationTokenSource.Token);
+                new RFIDHelper().LoginRfidTask(RfidCancellationTokenSource.Token);
 
                 // Subscribe before the queue processor starts, so status messages raised by queued
                 // work reach the window.
                 EventAggregator.Subscribe<TapCardStatusMessage>(HandleTapCardStatus);
 
-                DamHelper d = new DamHelper();
-                d.StartQueueProcessor();
+                new DamHelper().StartQueueProcessor();
 
                 RefreshDevices();
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                log.Trace($"Exception on Init, {x1.Message}");
+                log.Trace($"Exception on Init, {ex.Message}");
             }
             finally
             {
@@ -113,9 +111,9 @@ namespace PririVik
                 //     Load company logo
                 LoadCompanyLogo(ImageMainWndLogo);
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                log.Warn($"Exception in Window_ContentRendered {x1.Message}");
+                log.Warn($"Exception in Window_ContentRendered {ex.Message}");
             }
 
             log.Trace($"Window_ContentRendered exit");
@@ -261,15 +259,15 @@ namespace PririVik
                         log.Trace($"LoadCompanyLogo for {imageControl.Name}");
                         imageControl.Source = bi;
                     }
-                    catch (Exception x1)
+                    catch (Exception ex)
                     {
-                        log.Warn($"LoadCompanyLogo dispatcher exception, {x1.Message}");
+                        log.Warn($"LoadCompanyLogo dispatcher exception, {ex.Message}");
                     }
                 });
             }
-            catch (Exception x1)
+            catch (Exception ex)
             {
-                log.Warn($"LoadCompanyLogo exception, {x1.Message}");
+                log.Warn($"LoadCompanyLogo exception, {ex.Message}");
             }
         }
 
