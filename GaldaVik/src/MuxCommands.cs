@@ -59,14 +59,11 @@ public class MuxCommands
             LibUSBMuxVersion = 3
         };
         var encodedPairRecord = stream.SendReceive<EncodedPairRecordData>(pairRecordReq);
-        // A missing or empty record means the host was never paired with this device.
-        if (encodedPairRecord?.PairRecordData == null)
+        // A missing reply means the host was never paired with this device.
+        if (encodedPairRecord == null)
             throw new ServiceException(Status.NotPaired, "No pair record");
-
-        var bytes = encodedPairRecord.PairRecordData;
-        if (bytes.Length == 0)
-            throw new ServiceException(Status.NotPaired, "No pair record");
-        // GetPairRecord strips a leading BOM before parsing, as the plist parser needs.
+        // GetPairRecord treats a missing or empty record as not paired, and strips a leading BOM
+        // before parsing, as the plist parser needs.
         return encodedPairRecord.GetPairRecord();
     }
 
